@@ -51,4 +51,12 @@ namespace BrataFen.Annotations
         /// </summary>
         UpdatedContent = 6,
     }
+
+    /// <summary>
+    /// Marks the method that raises PropertyChanged, for the code analysis that reads these hints.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Method)]
+    public sealed class NotifyPropertyChangedInvocatorAttribute : Attribute
+    {
+    }
 }
