@@ -152,7 +152,7 @@ namespace BrataFen.Commands
 
             doc.CheckResultCode();
 
-            var nameXml = doc.Descendants("Name").FirstOrDefault();
+            var nameXml = doc.Descendants("NAME").FirstOrDefault();
             var fiscalIdXml = doc.Descendants("INN").FirstOrDefault();
             var isPermXml = doc.Descendants("keep").FirstOrDefault();
 
