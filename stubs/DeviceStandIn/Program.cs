@@ -65,12 +65,9 @@ namespace DeviceStandIn
                 {
                     client = _listener.AcceptTcpClient();
                 }
-                catch (SocketException)
+                catch (Exception)
                 {
-                    return;
-                }
-                catch (ObjectDisposedException)
-                {
+                    // the listener was stopped
                     return;
                 }
 

@@ -18,8 +18,7 @@ namespace BrataFen.Models.Types
 
         public override object ConvertTo(ITypeDescriptorContext context, CultureInfo culture, object value, Type destinationType)
         {
-            // A value without a [Description], such as an undefined number, falls back to the
-            // plain enum conversion.
+            // A value without a [Description] falls back to the plain enum conversion.
             if (destinationType == typeof(string) && value != null)
             {
                 var description = value.GetType().GetField(value.ToString())?.GetCustomAttribute<DescriptionAttribute>();
