@@ -90,7 +90,7 @@ namespace DeviceStandIn
             {
                 return Answer(root);
             }
-            catch (Exception ex) when (ex is FormatException || ex is NullReferenceException || ex is OverflowException)
+            catch (Exception ex) when (ex is FormatException || ex is ArgumentException || ex is NullReferenceException || ex is OverflowException)
             {
                 return Reply(root.Name.LocalName, WrongParameters);
             }

@@ -6,6 +6,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using BrataFen.Commands;
@@ -335,7 +337,28 @@ namespace BrataFen.Tests
         }
 
         [Fact]
-        public void ClockIsReadThroughASerialPort()
+        public async Task AMissingReplyEndsInATimeout()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                var options = new ConnectionOptions { Path = $"127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}", ResponseTimeout = 200 };
+                using (var device = new Device(options))
+                {
+                    device.Open();
+                    Assert.Throws<TimeoutException>(() => device.GetDateTime());
+                    await Assert.ThrowsAsync<TimeoutException>(() => device.GetDateTimeAsync());
+                }
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        [Fact]
+        public async Task ClockIsReadThroughASerialPort()
         {
             using (var server = new StandInServer(0))
             {
@@ -351,6 +374,7 @@ namespace BrataFen.Tests
                         {
                             device.Open();
                             Assert.InRange((device.GetDateTime() - DateTime.Now).TotalSeconds, -5, 5);
+                            Assert.InRange((await device.GetDateTimeAsync() - DateTime.Now).TotalSeconds, -5, 5);
                         }
                     }
                     finally
