@@ -224,7 +224,8 @@ namespace DeviceStandIn
             foreach (var element in request.Elements())
             {
                 var key = element.Name.LocalName == "KKTSerial" ? "p1013" : element.Name.LocalName;
-                if (!_parameters.ContainsKey(key))
+                // Setup takes numeric codes only, as the register does.
+                if (!_parameters.ContainsKey(key) || request.Name.LocalName == "Setup" && !element.Value.All(char.IsDigit))
                     return Reply(request.Name.LocalName, WrongParameters);
                 _parameters[key] = element.Value;
             }

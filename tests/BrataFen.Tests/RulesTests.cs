@@ -183,6 +183,10 @@ namespace BrataFen.Tests
             Assert.Equal((true, true, false), (settings.Agent.BankPaymentAgent, settings.Agent.Agent, settings.Agent.Attorney));
             Assert.Equal((true, false), (settings.OperationMode.Offline, settings.OperationMode.MarkedGoodsSales));
             Assert.True(settings.AreAgentAttributesSupported);
+
+            // Without a document format element the same lower format is taken.
+            var older = new RegistrationSettings("0000000001", XDocument.Parse("<RParam><p1189>4</p1189><p1190>4</p1190><WorkMode>2</WorkMode></RParam>"));
+            Assert.Equal((FiscalDocumentFormatType.V1Point2, true), (older.FiscalDocumentFormat, older.IsMarkingSupported));
         }
 
         [Fact]

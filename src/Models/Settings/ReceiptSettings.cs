@@ -34,13 +34,10 @@ namespace BrataFen.Models.Settings
 		public XDocument ToXDocument()
 		{
 			var doc = new XDocument();
-			// XElement stores these enum values through their string form, so defined members are
-			// written as names rather than numbers; Enum.TryParse in the constructor accepts
-			// either form.
 			var root = new XElement("Setup",
-				new XElement("Round", Rounding),
-				new XElement("Line", LinePrinting),
-				new XElement("QR", QrCodeAlignment),
+				new XElement("Round", (int)Rounding),
+				new XElement("Line", (int)LinePrinting),
+				new XElement("QR", (int)QrCodeAlignment),
 				new XElement("CUT", UseAutoCutter ? 1 : 0));
 			doc.Add(root);
 			return doc;

@@ -301,7 +301,7 @@ namespace BrataFen.Models.Settings
             ReRegistrationLegacyReason = new ReRegistrationLegacyReasonAttributes();
 
             // Enum.Parse accepts a member name or an integer string and throws ArgumentException
-            // for any other text; an absent element leaves the format null.
+            // for any other text; an absent element leaves the format null until it is filled in below.
             var fiscalDocFormat = xml.Descendants("p1209").FirstOrDefault()?.Value;
             if (fiscalDocFormat != null)
                 FiscalDocumentFormat = (FiscalDocumentFormatType)Enum.Parse(typeof(FiscalDocumentFormatType), fiscalDocFormat);
@@ -317,7 +317,7 @@ namespace BrataFen.Models.Settings
                     fiscalDocStorageFormat);
 
             // старые прошивки имеют неопределенное значение ФФД или "0.0", что эквивалентно
-            if (FiscalDocumentFormat == FiscalDocumentFormatType.Unknown)
+            if (FiscalDocumentFormat == null || FiscalDocumentFormat == FiscalDocumentFormatType.Unknown)
             {
                 // Takes the lower of the device and storage formats. For example, a device at
                 // V1Point2 with an older storage format gets the storage one. If either is null,
