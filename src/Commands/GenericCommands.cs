@@ -460,7 +460,7 @@ namespace BrataFen.Commands
 
             try
             {
-                var resultXml = doc.GetRootAttribute("KKTRC");
+                var resultXml = doc.GetRootAttribute("KKTRC", false);
                 if (resultXml == null)
                 {
                     Logger.Debug("KKTRC не найден, считаем код ответа нулевым");
@@ -493,7 +493,7 @@ namespace BrataFen.Commands
 
             // Unlike GetPrinterStatusCode there is no catch here, so non-numeric KKTRC text
             // surfaces as a FormatException from int.Parse instead of -1.
-            var resultXml = doc.GetRootAttribute("KKTRC");
+            var resultXml = doc.GetRootAttribute("KKTRC", false);
             if (resultXml == null)
             {
                 Logger.Debug("KKTRC не найден, считаем код ответа нулевым");

@@ -163,7 +163,8 @@ namespace DeviceStandIn
                     return Reply(name, 0, new XAttribute("DRAWER", _drawerOpened ? 1 : 0));
                 case "GetPrnSt":
                     // Printer model 0 means no printer: the hardware code 1 says it is not connected.
-                    return Reply(name, 0, new XAttribute("KKTRC", _parameters["Model"] == "0" ? 1 : 0));
+                    // A sound printer gets no KKTRC, which the library reads as 0.
+                    return Reply(name, 0, _parameters["Model"] == "0" ? new XAttribute("KKTRC", 1) : null);
                 case "GetVerKKT":
                     return Reply(name, 0, new XElement("Ver", "1.0.0"));
                 case "GetOFDSt":
