@@ -301,7 +301,8 @@ namespace BrataFen.Models.Settings
             ReRegistrationLegacyReason = new ReRegistrationLegacyReasonAttributes();
 
             // Enum.Parse accepts a member name or an integer string and throws ArgumentException
-            // for any other text; an absent element leaves the format null until it is filled in below.
+            // for any other text; an absent element leaves the format null until it is filled in
+            // below.
             var fiscalDocFormat = xml.Descendants("p1209").FirstOrDefault()?.Value;
             if (fiscalDocFormat != null)
                 FiscalDocumentFormat = (FiscalDocumentFormatType)Enum.Parse(typeof(FiscalDocumentFormatType), fiscalDocFormat);
