@@ -333,12 +333,12 @@ namespace BrataFen.Commands
                 response.CheckResultCode();
 
                 // The block arrives as hex text in the root element's value and is decoded to
-                // bytes. A reply with no root leaves largeBlock null and stops the download with
+                // bytes. A reply with no root leaves hexBlock null and stops the download with
                 // an exception.
-                var largeBlock = response.Root?.Value;
-                var bytes = largeBlock?.GetBytesFromHex();
+                var hexBlock = response.Root?.Value;
+                var bytes = hexBlock?.GetBytesFromHex();
 
-                if (largeBlock == null)
+                if (hexBlock == null)
                 {
                     throw new Exception("Не удалось получить блок данных прошивки");
                 }
@@ -382,10 +382,10 @@ namespace BrataFen.Commands
 
                 response.CheckResultCode();
 
-                var largeBlock = response.Root?.Value;
-                var bytes = largeBlock?.GetBytesFromHex();
+                var hexBlock = response.Root?.Value;
+                var bytes = hexBlock?.GetBytesFromHex();
 
-                if (largeBlock == null)
+                if (hexBlock == null)
                 {
                     throw new Exception("Не удалось получить блок данных прошивки");
                 }

@@ -99,16 +99,16 @@ namespace BrataFen.Commands
             XmlTools.CheckResultCode(xml);
 
             // неожиданно - сервер вообще не считает кодом ошибки отсутствие тега
-            var oldNum = xml.Descendants("p1013").FirstOrDefault()?.Value;
+            var factoryId = xml.Descendants("p1013").FirstOrDefault()?.Value;
 
             // Null here can only mean that no p1013 element exists, since the Value of an existing
             // element is never null.
-            if (oldNum == null)
+            if (factoryId == null)
             {
                 throw new Exception("Не удалось получить заводской номер ККТ");
             }
 
-            return oldNum;
+            return factoryId;
         }
 
         /// <summary>
@@ -124,14 +124,14 @@ namespace BrataFen.Commands
             XmlTools.CheckResultCode(xml);
 
             // неожиданно - сервер вообще не считает кодом ошибки отсутствие тега
-            var oldNum = xml.Descendants("p1013").FirstOrDefault()?.Value;
+            var factoryId = xml.Descendants("p1013").FirstOrDefault()?.Value;
 
-            if (oldNum == null)
+            if (factoryId == null)
             {
                 throw new Exception("Не удалось получить заводской номер ККТ");
             }
 
-            return oldNum;
+            return factoryId;
         }
 
         /// <summary>

@@ -143,7 +143,7 @@ namespace BrataFen.Models.Attributes
 
 			// Reflection over every public bool? property, including Other, means a flag added
 			// later is counted without editing this query.
-			var reasons = from x in GetType().GetProperties() where x.PropertyType == typeof(bool?) select Get(x);
+			var reasons = from x in GetType().GetProperties() where x.PropertyType == typeof(bool?) select GetFlag(x);
 			if (!reasons.Any(x => x))
 			{
 				error = "необходимо выбрать хотя бы одну причину перерегистрации";
@@ -157,7 +157,7 @@ namespace BrataFen.Models.Attributes
 		/// <summary>
 		/// Converts a property's boxed value to bool, with null read as false.
 		/// </summary>
-		private bool Get(PropertyInfo x)
+		private bool GetFlag(PropertyInfo x)
 		{
 			return (x.GetValue(this) as bool?).GetValueOrDefault();
 		}

@@ -457,10 +457,10 @@ namespace BrataFen.Models.Settings
             // method is unsafe.
             var pCrc16 = (byte*)&crc16;
             var bytesCount = codeStr.Length;
-            var ibStr = 0;
+            var charIndex = 0;
             while (bytesCount-- != 0)
             {
-                pCrc16[1] ^= Convert.ToByte(codeStr[ibStr++]);
+                pCrc16[1] ^= Convert.ToByte(codeStr[charIndex++]);
                 // Each character takes eight shift steps, starting from 0xFFFF. When the top bit
                 // is set, the shifted value is XORed with 0x1021; the cast to ushort drops the bit
                 // shifted out.
