@@ -129,14 +129,12 @@ namespace BrataFen.Commands
 
             // A missing keep element counts as "0", so IsPermanent is false. Only the value 1
             // gives true, and non-numeric text makes int.Parse throw a FormatException.
-            var cashier = new Cashier
+            return new Cashier
             {
                 Name = nameXml?.Value,
                 FiscalId = fiscalIdXml?.Value,
                 IsPermanent = int.Parse(isPermXml?.Value ?? "0") == 1,
             };
-
-            return cashier;
         }
 
         /// <summary>
@@ -156,14 +154,12 @@ namespace BrataFen.Commands
             var fiscalIdXml = doc.Descendants("INN").FirstOrDefault();
             var isPermXml = doc.Descendants("keep").FirstOrDefault();
 
-            var cashier = new Cashier
+            return new Cashier
             {
                 Name = nameXml?.Value,
                 FiscalId = fiscalIdXml?.Value,
                 IsPermanent = int.Parse(isPermXml?.Value ?? "0") == 1,
             };
-
-            return cashier;
         }
 
         /// <summary>
@@ -200,7 +196,7 @@ namespace BrataFen.Commands
             {
                 Logger.Info($"Файл для загрузки по индексу {index}: {path} ({file.Length} байт)");
 
-                Logger.Debug($"Отправка приглашения к переходу в режим загрузки бинарных данных");
+                Logger.Debug("Отправка приглашения к переходу в режим загрузки бинарных данных");
                 // LENGTH announces the whole file size up front and OFFSET carries index. The
                 // device's reply to this header is checked before any raw bytes are sent.
                 device.WriteMessage($"<WriteFWBlock LENGTH=\"{file.Length}\" OFFSET=\"{index}\"></WriteFWBlock>");
@@ -211,7 +207,7 @@ namespace BrataFen.Commands
                 Logger.Debug("Процесс загрузки начат");
                 // An empty file skips the loop: only the header is sent, and onPercentageChanged
                 // is never called.
-                while (bytesTotal != 0L)
+                while (bytesTotal != 0)
                 {
                     // Chunks are at most 256 bytes, so a 600-byte file is sent as chunks of 256,
                     // 256 and 88.
@@ -265,14 +261,14 @@ namespace BrataFen.Commands
             {
                 Logger.Debug($"Файл для загрузки по индексу {index}: {path} ({file.Length} байт)");
 
-                Logger.Debug($"Отправка приглашения к переходу в режим загрузки бинарных данных");
+                Logger.Debug("Отправка приглашения к переходу в режим загрузки бинарных данных");
                 await device.WriteMessageAsync($"<WriteFWBlock LENGTH=\"{file.Length}\" OFFSET=\"{index}\"></WriteFWBlock>");
                 (await device.ReadXmlAsync()).CheckResultCode();
 
                 var bytesTotal = file.Length;
 
                 Logger.Debug("Процесс загрузки начат");
-                while (bytesTotal != 0L)
+                while (bytesTotal != 0)
                 {
                     var bytesToWrite = bytesTotal > 256 ? 256 : bytesTotal;
 

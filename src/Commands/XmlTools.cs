@@ -68,7 +68,7 @@ namespace BrataFen.Commands
                 ProtocolErrors.ErrorDictionary.TryGetValue(errors, out protocolError);
 
                 throw new Exception(string.Format("ККТ ответила ненулевым кодом ошибки протокола: {0} ({1})",
-                    (object)errors, protocolError ?? "неизвестная ошибка"));
+                    errors, protocolError ?? "неизвестная ошибка"));
             }
 
             string deviceError;

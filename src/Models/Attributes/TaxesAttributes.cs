@@ -52,7 +52,7 @@ namespace BrataFen.Models.Attributes
 
 			if (sum == 0)
 			{
-				error = $"необходимо выбрать хотя бы одну систему налогообложения";
+				error = "необходимо выбрать хотя бы одну систему налогообложения";
 				return false;
 			}
 

@@ -390,7 +390,7 @@ namespace BrataFen.Models.Settings
 
             if (!IsRegistrationIdValid())
             {
-                error = $"некорректный формат поля <Регистрационный номер ККТ>";
+                error = "некорректный формат поля <Регистрационный номер ККТ>";
                 return false;
             }
 
